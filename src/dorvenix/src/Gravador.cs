@@ -121,6 +121,10 @@ public sealed class Gravador : BackgroundService
         var lidas = 0;
         while (!parar.IsCancellationRequested)
         {
+            // desligada ou apagada: contra uma câmera ao vivo o ffmpeg nunca sai sozinho
+            var cam = _banco.CameraPor(cameraId);
+            if (cam is not { Gravando: true }) try { p.Kill(entireProcessTree: true); p.WaitForExit(); } catch { }
+            if (cam is null) return;   // apagada: não há mais onde anotar
             try
             {
                 if (File.Exists(lista))
