@@ -15,7 +15,9 @@ public sealed class Banco
 
     public Banco(string caminho)
     {
-        _conexao = $"Data Source={caminho}";
+        // o pragma foreign_keys vale só para a conexão que o roda: ligado em todas, o "on delete cascade" funciona
+        _conexao = $"Data Source={caminho};Foreign Keys=True";
+        DefaultTypeMap.MatchNamesWithUnderscores = true;   // camera_id -> CameraId, enviado_em -> EnviadoEm
         using var c = Abrir();
         c.Execute("pragma journal_mode = wal");
         c.Execute("pragma synchronous = normal");
