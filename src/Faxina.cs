@@ -28,7 +28,7 @@ public sealed class Faxina : BackgroundService
     {
         while (!parar.IsCancellationRequested)
         {
-            try { Uma(); }
+            try { Uma(); RecolherPastas(); }
             catch (Exception e) { _log.LogError(e, "faxina falhou"); }
             await Task.Delay(TimeSpan.FromMinutes(5), parar).ContinueWith(_ => { });
         }
