@@ -49,10 +49,14 @@ $('#form-entrada').onsubmit = async e => {
   if (!r.ok) { $('#erro-entrada').textContent = d.erro; return; }
   document.cookie = `britelio=${encodeURIComponent(d.token)}; path=/; max-age=${30 * 24 * 3600}`;
   $('#senha-entrada').value = $('#erro-entrada').textContent = '';
+  painel();
+};
+
+function painel() {
   $('#entrada').hidden = true;
   $('#painel').hidden = false;
   abrir('estado');
-};
+}
 
 // --- abas ------------------------------------------------------------------
 
@@ -215,11 +219,5 @@ $('#ver').onclick = tentar(async () => {
   if (!eventos.length) $('#lista-eventos').append(el('li', 'Nenhum evento neste dia.'));
 });
 
-// Quem já tem o cookie vai direto; a primeira chamada com 401 traz a entrada.
-(async () => {
-  try {
-    await api('/api/estado');
-    $('#painel').hidden = false;
-    abrir('estado');
-  } catch { /* entrada() já está na tela */ }
-})();
+// Quem já tem o cookie vai direto; sem ele, o 401 do estado traz a entrada.
+painel();
