@@ -164,13 +164,13 @@ public sealed class Gravador : BackgroundService
         if (!double.TryParse(col[1], NumberStyles.Float, CultureInfo.InvariantCulture, out var ini) ||
             !double.TryParse(col[2], NumberStyles.Float, CultureInfo.InvariantCulture, out var fim)) return;
 
-        var base9 = Path.GetFileNameWithoutExtension(nome);
-        if (!DateTime.TryParseExact(base9, "yyyy-MM-dd_HH-mm-ss", CultureInfo.InvariantCulture, DateTimeStyles.None, out var ini2))
+        var semExtensao = Path.GetFileNameWithoutExtension(nome);
+        if (!DateTime.TryParseExact(semExtensao, "yyyy-MM-dd_HH-mm-ss", CultureInfo.InvariantCulture, DateTimeStyles.None, out var inicio))
             return;
 
-        var caminho = Path.IsPathRooted(nome) ? nome : Path.Combine(_pastas.Dia(cameraId, ini2), Path.GetFileName(nome));
+        var caminho = Path.IsPathRooted(nome) ? nome : Path.Combine(_pastas.Dia(cameraId, inicio), Path.GetFileName(nome));
         var tamanho = new FileInfo(caminho) is { Exists: true } f ? f.Length : 0L;
 
-        _banco.Anotar(cameraId, _pastas.Relativo(caminho), ini2, ini2.AddSeconds(fim - ini), tamanho);
+        _banco.Anotar(cameraId, _pastas.Relativo(caminho), inicio, inicio.AddSeconds(fim - ini), tamanho);
     }
 }
