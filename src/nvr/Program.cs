@@ -6,7 +6,7 @@ using DorveNix;
 
 // Dois mundos na mesma porta: a API (os botões, o que pensa) e o que toca
 // na tela HTML — os botões chamam a API por baixo, e ninguém fica esperto.
-var a = WebApplication.CreateBuilder(new WebApplicationOptions
+var builder = WebApplication.CreateBuilder(new WebApplicationOptions
 {
     Args = args,
     ContentRootPath = AppContext.BaseDirectory,
@@ -26,17 +26,17 @@ catch (IOException)
     return 1;
 }
 var banco = new Banco(pastas.Banco);
-a.Services.AddSingleton(pastas);
-a.Services.AddSingleton(banco);
-a.Services.AddSingleton<AoVivo>();
-a.Services.AddHostedService<Gravador>();
-a.Services.AddHostedService<Faxina>();
+builder.Services.AddSingleton(pastas);
+builder.Services.AddSingleton(banco);
+builder.Services.AddSingleton<AoVivo>();
+builder.Services.AddHostedService<Gravador>();
+builder.Services.AddHostedService<Faxina>();
 
 var porta = int.TryParse(Environment.GetEnvironmentVariable("BRITELIO_PORTA"), out var p) ? p : 8090;
-a.WebHost.UseUrls($"http://0.0.0.0:{porta}");
-a.Logging.AddSimpleConsole(o => { o.SingleLine = true; o.TimestampFormat = "HH:mm:ss "; });
+builder.WebHost.UseUrls($"http://0.0.0.0:{porta}");
+builder.Logging.AddSimpleConsole(o => { o.SingleLine = true; o.TimestampFormat = "HH:mm:ss "; });
 
-var app = a.Build();
+var app = builder.Build();
 
 // Entrada por token: um segredo guardado no banco vale para reiniciar e
 // religar o computador. Entrar uma vez vale por 30 dias.
