@@ -191,11 +191,11 @@ app.MapGet("/aovivo/{id:long}/{arquivo}", async (long id, string arquivo, AoVivo
     if (arquivo.EndsWith(".m3u8")) // quem pede o índice é o player: é daqui que a câmera é aberta
         if (!await vivo.Pedir(id, ctx.RequestAborted)) return Results.NotFound(new { erro = "não consegui abrir esta câmera" });
 
-    var de = Path.Combine(vivo.Pasta(id), arquivo);
-    if (!File.Exists(de)) return Results.NotFound();
+    var arq = Path.Combine(vivo.Pasta(id), arquivo);
+    if (!File.Exists(arq)) return Results.NotFound();
     var tipo = arquivo.EndsWith(".m3u8") ? "application/vnd.apple.mpegurl" : "video/mp2t";
     ctx.Response.Headers.CacheControl = "no-store";
-    return Results.File(de, tipo);
+    return Results.File(arq, tipo);
 });
 
 // index.html aqui mesmo: quem lembra "/" sabe onde está.
